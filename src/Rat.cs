@@ -192,6 +192,8 @@ namespace Infected
             {
                 chasing = target;
                 state = State.Chase;
+                // Setting nextPath to 0 makes Chase path to the target on the very next frame.
+                nextPath = 0f;
                 lastSawTarget = Time.time;
                 Squeak(1f);
                 return;
