@@ -24,7 +24,7 @@ namespace Tests
             Assert.True(trips.Length >= 2);
             Assert.InRange(trips[1] - trips[0], 4.99f, 5.06f);
             Assert.Equal(trips.Length, lines.Count("SHAKE: Small"));
-            while (!lobby.Type("wait 0.05").Has("PlayerHitGroundSoft")) { }
+            Assert.True(lobby.WaitFor("PlayerHitGroundSoft", 6f));
             Assert.True(lobby.Type("status").Of(1).Has("health 98, inside, crouched, frozen"));
             Assert.True(lobby.Type("wait 1.6", "status").Of(1).Has("health 98, inside, standing, controls free"));
         }
@@ -35,7 +35,7 @@ namespace Tests
             using var lobby = Infected("1:Infection.MinSecondsBetweenTrips=1", "1:Infection.MaxSecondsBetweenTrips=2", "1:Infection.TripSeconds=0");
             var trips = lobby.Type("wait 12").Of(1).Where(l => l.Contains("PlayerHitGroundSoft")).Select(Time).ToArray();
             Assert.InRange(trips[1] - trips[0], 4.99f, 5.06f);
-            while (!lobby.Type("wait 0.05").Has("PlayerHitGroundSoft")) { }
+            Assert.True(lobby.WaitFor("PlayerHitGroundSoft", 6f));
             Assert.True(lobby.Type("wait 0.2", "status").Of(1).Has("frozen"));
             Assert.True(lobby.Type("wait 0.15", "status").Of(1).Has("controls free"));
         }

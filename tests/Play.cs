@@ -42,6 +42,14 @@ namespace Tests
             return lobby.Lines.Skip(from).ToList();
         }
 
+        // Runs frame by frame until a printed line holds the text, for at most the given seconds.
+        internal static bool WaitFor(this Lobby lobby, string text, float seconds)
+        {
+            for (var waited = 0f; waited < seconds; waited += Lobby.FrameSeconds)
+                if (lobby.Type("wait 0.05").Has(text)) return true;
+            return false;
+        }
+
         internal static List<string> Of(this IEnumerable<string> lines, int player) =>
             lines.Where(line => line.Contains(" Player " + player + ": ")).ToList();
 
