@@ -211,7 +211,6 @@ namespace Example
                 .FirstOrDefault();
             if (item == null || player.currentlyHeldObjectServer != null) return;
             item.playerHeldBy = player;
-            item.isHeld = true;
             item.NetworkObject.ChangeOwnership(player.actualClientId);
             item.transform.SetParent(player.transform, false);
             item.transform.localPosition = new Vector3(0f, 1f, 0.3f);

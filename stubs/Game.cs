@@ -157,7 +157,7 @@ public class StartOfRound : NetworkBehaviour
 public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
-    public bool grabbable, grabbableToEnemies, isInFactory, isInShipRoom, isInElevator, isHeld;
+    public bool grabbable, grabbableToEnemies, isInFactory, isInShipRoom, isInElevator;
     public MeshRenderer mainObjectRenderer;
     public PlayerControllerB playerHeldBy;
     public float fallTime = 1f;
@@ -228,7 +228,6 @@ namespace GameNetcodeStuff
             item.transform.SetParent(null, true);
             item.transform.position = transform.position;
             item.playerHeldBy = null;
-            item.isHeld = false;
             currentlyHeldObjectServer = null;
         }
 

@@ -169,8 +169,6 @@ namespace Unity.Netcode
             position = 0;
         }
 
-        public int Capacity => buffer.Length;
-
         public void WriteBytesSafe(byte[] value)
         {
             if (position + value.Length > buffer.Length)

@@ -129,8 +129,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -219,11 +217,7 @@ namespace UnityEngine
         private Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

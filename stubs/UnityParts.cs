@@ -118,11 +118,9 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         internal float[] samples;
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+            new AudioClip { name = name, samples = new float[lengthSamples * channels] };
 
         public bool SetData(float[] data, int offsetSamples)
         {
@@ -142,10 +140,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour { }
 
-    public class CanvasGroup : Behaviour
-    {
-        public float alpha = 1f;
-    }
+    public class CanvasGroup : Behaviour { }
 
     public class CharacterController : Collider
     {
