@@ -54,7 +54,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            var source = original as GameObject ?? (original as Component)?.gameObject;
+            var source = (GameObject)(Object)original;
             var copies = new Dictionary<Object, Object>();
             var copy = CopyTree(source, copies);
             copy.transform.SetParent(parent, false);
@@ -66,7 +66,7 @@ namespace UnityEngine
             foreach (var pair in copies)
                 if (pair.Value is Component component && !(component is Transform))
                     Engine.Call(component, "Awake");
-            return original is GameObject ? (T)(Object)copy : (T)copies[original];
+            return (T)(Object)copy;
         }
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> copies)
