@@ -129,15 +129,17 @@ namespace Example
             if (words[0] != "status") Tick();
         }
 
+        // Each command and how many player numbers it takes.
+        private static readonly Dictionary<string, int> PlayerNumbers = new Dictionary<string, int>
+        {
+            ["land"] = 0, ["leave"] = 0, ["status"] = 0, ["quit"] = 0, ["host"] = 0, ["wait"] = 0,
+            ["enter"] = 1, ["ship"] = 1, ["grab"] = 1, ["use"] = 1, ["face"] = 2,
+        };
+
         private string Check(string[] words, out int p, out int q)
         {
             p = q = -1;
-            var players = new Dictionary<string, int>
-            {
-                ["land"] = 0, ["leave"] = 0, ["status"] = 0, ["quit"] = 0, ["host"] = 0, ["wait"] = 0,
-                ["enter"] = 1, ["ship"] = 1, ["grab"] = 1, ["use"] = 1, ["face"] = 2,
-            };
-            if (!players.TryGetValue(words[0], out var count))
+            if (!PlayerNumbers.TryGetValue(words[0], out var count))
                 return "no such command: " + words[0];
             if (words[0] == "host" ? running : !running)
                 return running ? "a lobby is already running" : "no lobby is running; type host";
