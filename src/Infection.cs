@@ -113,8 +113,15 @@ namespace Infected
         internal static void RequestAntidote(PlayerControllerB target)
         {
             var injector = LocalPlayer;
-            if (injector == null || !Net.IsConnected)
+            if (injector == null)
                 return;
+            // Offline the bite stayed local, so only a self-injection can act, and it acts here.
+            if (!Net.IsConnected)
+            {
+                if (target == injector)
+                    ApplyAntidoteResult(new byte[] { (byte)(LocalInfected ? 1 : 0), 0 });
+                return;
+            }
             if (Net.IsHost)
             {
                 HostApplyAntidote(injector.actualClientId, target.actualClientId);
