@@ -161,7 +161,7 @@ namespace Infected
             ItemType.useAnim = "";
             ItemType.meshVariants = new Mesh[0];
             ItemType.materialVariants = new Material[0];
-            ItemType.spawnPositionTypes = new System.Collections.Generic.List<ItemGroup>();
+            ItemType.spawnPositionTypes = new List<ItemGroup>();
             ItemType.restingRotation = new Vector3(0f, 0f, 90f);
             ItemType.verticalOffset = 0.05f;
         }

@@ -1,3 +1,4 @@
+using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -18,10 +19,10 @@ namespace Infected
         private const float HopSeconds = 0.25f;
 
         internal int Id;
-        internal GameNetcodeStuff.PlayerControllerB Home;
+        internal PlayerControllerB Home;
 
         private bool puppet; // client replica: positions come off the wire
-        private UnityEngine.AI.NavMeshAgent agent;
+        private NavMeshAgent agent;
         private AudioSource voice;
         private Transform body;
         private Transform[] tailSegments;
@@ -29,7 +30,7 @@ namespace Infected
 
         private enum State { Wander, Chase, Flee }
         private State state;
-        private GameNetcodeStuff.PlayerControllerB chasing;
+        private PlayerControllerB chasing;
         private float lifetime;
         private float nextPath;
         private float nextSqueak;
@@ -59,18 +60,18 @@ namespace Infected
 
         // ---------------- host ----------------
 
-        internal void BeginHost(int id, GameNetcodeStuff.PlayerControllerB home)
+        internal void BeginHost(int id, PlayerControllerB home)
         {
             Id = id;
             Home = home;
             state = State.Wander;
             // Counts down only on the host, and never ends a chase.
-            lifetime = UnityEngine.Random.Range(90f, 150f);
-            nextSqueak = Time.time + UnityEngine.Random.Range(0.5f, 2f);
+            lifetime = Random.Range(90f, 150f);
+            nextSqueak = Time.time + Random.Range(0.5f, 2f);
             lastPosition = transform.position;
 
             // Only host rats get an agent. Replicas have none, so RunOff does nothing on them.
-            agent = gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            agent = gameObject.AddComponent<NavMeshAgent>();
             agent.radius = 0.15f;
             agent.height = 0.3f;
             agent.baseOffset = 0f;
@@ -79,7 +80,7 @@ namespace Infected
             agent.stoppingDistance = 0f;
             agent.autoBraking = false;
             // Without avoidance, rats in a pack can overlap instead of shoving each other aside.
-            agent.obstacleAvoidanceType = UnityEngine.AI.ObstacleAvoidanceType.NoObstacleAvoidance; // pack
+            agent.obstacleAvoidanceType = ObstacleAvoidanceType.NoObstacleAvoidance; // pack
             agent.Warp(transform.position);
             agent.speed = WanderSpeed;
         }
@@ -91,7 +92,7 @@ namespace Infected
             Id = id;
             puppet = true;
             state = State.Wander;
-            nextSqueak = Time.time + UnityEngine.Random.Range(0.5f, 2f);
+            nextSqueak = Time.time + Random.Range(0.5f, 2f);
             netPosition = transform.position;
             netYaw = transform.eulerAngles.y;
             lastPosition = transform.position;
@@ -133,8 +134,8 @@ namespace Infected
             if (Time.time >= nextSqueak)
             {
                 nextSqueak = Time.time + (state == State.Chase
-                    ? UnityEngine.Random.Range(0.4f, 1.1f)
-                    : UnityEngine.Random.Range(2.5f, 6f));
+                    ? Random.Range(0.4f, 1.1f)
+                    : Random.Range(2.5f, 6f));
                 Squeak(state == State.Chase ? 1f : 0.7f);
             }
 
@@ -187,7 +188,7 @@ namespace Infected
         private void Wander()
         {
             agent.speed = WanderSpeed;
-            GameNetcodeStuff.PlayerControllerB target = NearestVisiblePlayer();
+            PlayerControllerB target = NearestVisiblePlayer();
             if (target != null)
             {
                 chasing = target;
@@ -203,7 +204,7 @@ namespace Infected
             // first.
             if (Time.time >= nextPath || (!agent.pathPending && agent.remainingDistance < 0.5f))
             {
-                nextPath = Time.time + UnityEngine.Random.Range(6f, 12f);
+                nextPath = Time.time + Random.Range(6f, 12f);
                 // Wander near the player this rat was sent after while they're still a valid
                 // target; otherwise near where the rat is.
                 Vector3 home = IsValidTarget(Home) ? Home.transform.position : transform.position;
@@ -240,7 +241,7 @@ namespace Infected
             }
         }
 
-        private void Bite(GameNetcodeStuff.PlayerControllerB victim)
+        private void Bite(PlayerControllerB victim)
         {
             // The day's bites are all gone: this rat doesn't get to bite anyone, and running
             // off is how it stops.
@@ -267,11 +268,11 @@ namespace Infected
 
         // ---------------- shared ----------------
 
-        private GameNetcodeStuff.PlayerControllerB NearestVisiblePlayer()
+        private PlayerControllerB NearestVisiblePlayer()
         {
-            GameNetcodeStuff.PlayerControllerB best = null;
+            PlayerControllerB best = null;
             float bestDistance = float.MaxValue;
-            foreach (GameNetcodeStuff.PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+            foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
             {
                 if (!IsValidTarget(player)) continue;
                 float distance = Vector3.Distance(transform.position, player.transform.position);
@@ -285,12 +286,12 @@ namespace Infected
             return best;
         }
 
-        private static bool IsValidTarget(GameNetcodeStuff.PlayerControllerB player)
+        private static bool IsValidTarget(PlayerControllerB player)
         {
             return player != null && player.isPlayerControlled && !player.isPlayerDead && player.isInsideFactory;
         }
 
-        private bool CanSee(GameNetcodeStuff.PlayerControllerB player)
+        private bool CanSee(PlayerControllerB player)
         {
             Vector3 eyes = player.transform.position + Vector3.up * 1.5f;
             // The distance is measured to a point 1.5 units above the feet, so on flat ground a
@@ -304,7 +305,7 @@ namespace Infected
         private void Squeak(float volume)
         {
             if (voice == null) return;
-            voice.pitch = UnityEngine.Random.Range(0.9f, 1.15f);
+            voice.pitch = Random.Range(0.9f, 1.15f);
             voice.PlayOneShot(RatModel.RandomSqueak(), volume);
         }
 

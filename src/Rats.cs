@@ -140,8 +140,8 @@ namespace Infected
 
             // Layout is int id, three floats, float yaw: 20 bytes. It must match the reads in
             // OnSpawnReceived.
-            using var stream = new System.IO.MemoryStream();
-            using var writer = new System.IO.BinaryWriter(stream);
+            using var stream = new MemoryStream();
+            using var writer = new BinaryWriter(stream);
             writer.Write(id);
             WriteVector(writer, rat.transform.position);
             writer.Write(rat.transform.eulerAngles.y);
@@ -155,8 +155,8 @@ namespace Infected
             if (Time.time < nextBroadcast || rats.Count == 0) return;
             nextBroadcast = Time.time + BroadcastInterval;
 
-            using var stream = new System.IO.MemoryStream();
-            using var writer = new System.IO.BinaryWriter(stream);
+            using var stream = new MemoryStream();
+            using var writer = new BinaryWriter(stream);
             // The count goes first and covers only non-null rats. The loop below skips the same
             // nulls, so the count matches the records.
             var alive = 0;
@@ -183,7 +183,7 @@ namespace Infected
         }
 
         // A rat reached its target and lands the bite.
-        internal static void HostBite(Rat rat, GameNetcodeStuff.PlayerControllerB victim)
+        internal static void HostBite(Rat rat, PlayerControllerB victim)
         {
             // Counted before the check below, so this bite can be the one that uses the day up.
             bitesToday++;
@@ -202,8 +202,8 @@ namespace Infected
             // Rolled once on the host and sent out, so every machine agrees on whether it
             // infected.
             bool infects = UnityEngine.Random.value < Mathf.Clamp01(Plugin.InfectionChance.Value);
-            using var stream = new System.IO.MemoryStream();
-            using var writer = new System.IO.BinaryWriter(stream);
+            using var stream = new MemoryStream();
+            using var writer = new BinaryWriter(stream);
             writer.Write(rat.Id);
             writer.Write(victim.actualClientId);
             writer.Write(infects);
@@ -251,7 +251,7 @@ namespace Infected
                 rat.BeginPuppet(id);
                 rats[id] = rat;
             }
-            catch (System.IO.EndOfStreamException) { }
+            catch (EndOfStreamException) { }
         }
 
         private static void OnMoveReceived(ulong senderClientId, FastBufferReader reader)
@@ -271,7 +271,7 @@ namespace Infected
                     if (rats.TryGetValue(id, out Rat rat) && rat != null) rat.ApplyNetState(position, yaw, isChasing);
                 }
             }
-            catch (System.IO.EndOfStreamException) { }
+            catch (EndOfStreamException) { }
         }
 
         private static void OnDespawnReceived(ulong senderClientId, FastBufferReader reader)
@@ -287,7 +287,7 @@ namespace Infected
                     if (rat != null) UnityEngine.Object.Destroy(rat.gameObject);
                 }
             }
-            catch (System.IO.EndOfStreamException) { }
+            catch (EndOfStreamException) { }
         }
 
         private static void OnBiteReceived(ulong senderClientId, FastBufferReader reader)
@@ -301,7 +301,7 @@ namespace Infected
                 bool infects = r.ReadBoolean();
                 OnBite(ratId, victim, infects);
             }
-            catch (System.IO.EndOfStreamException) { }
+            catch (EndOfStreamException) { }
         }
 
         private static BinaryReader Open(ulong senderClientId, FastBufferReader reader)
@@ -310,15 +310,15 @@ namespace Infected
             // which has already applied its own state.
             if (!Net.FromHost(senderClientId) || Net.IsHost) return null;
             byte[] payload = Net.ReadAll(reader);
-            return payload == null ? null : new System.IO.BinaryReader(new System.IO.MemoryStream(payload));
+            return payload == null ? null : new BinaryReader(new MemoryStream(payload));
         }
 
-        private static void WriteVector(System.IO.BinaryWriter writer, Vector3 value)
+        private static void WriteVector(BinaryWriter writer, Vector3 value)
         {
             writer.Write(value.x); writer.Write(value.y); writer.Write(value.z);
         }
 
-        private static Vector3 ReadVector(System.IO.BinaryReader reader)
+        private static Vector3 ReadVector(BinaryReader reader)
         {
             return new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         }
