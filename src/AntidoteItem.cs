@@ -1,6 +1,3 @@
-using GameNetcodeStuff;
-using UnityEngine;
-
 namespace Infected
 {
     // Grabbable object with one use. LMB while holding it picks a target, plays the injection and hands

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace Infected
 {
