@@ -59,7 +59,7 @@ namespace Infected
             audio.rolloffMode = AudioRolloffMode.Linear;
             audio.maxDistance = 15f;
 
-            var mesh = AntidoteModel.Build(prefab.transform);
+            var renderer = AntidoteModel.Build(prefab.transform);
             AddScanNode(prefab.transform);
 
             // The model's barrel renderer becomes the item's main renderer.
@@ -67,7 +67,7 @@ namespace Infected
             component.itemProperties = ItemType;
             component.grabbable = true;
             component.grabbableToEnemies = true;
-            component.mainObjectRenderer = mesh;
+            component.mainObjectRenderer = renderer;
 
             Items.RegisterItem(ItemType);
         }
@@ -101,20 +101,20 @@ namespace Infected
             // template, so the next lobby start tries again.
             if (templateApplied)
                 return;
-            var items = StartOfRound.Instance;
-            if (items == null || items.allItemsList == null)
+            var round = StartOfRound.Instance;
+            if (round == null || round.allItemsList == null)
                 return;
 
             Item template = null;
             foreach (var name in new[] { "TZP-Inhalant", "Flashlight" })
             {
-                template = items.allItemsList.itemsList.Find(item => item != null && item.itemName == name);
+                template = round.allItemsList.itemsList.Find(item => item != null && item.itemName == name);
                 if (template != null)
                     break;
             }
             // Excludes the antidote itself so it never copies its own settings.
             if (template == null)
-                template = items.allItemsList.itemsList.Find(item => item != null && !item.isScrap && item != ItemType);
+                template = round.allItemsList.itemsList.Find(item => item != null && !item.isScrap && item != ItemType);
             if (template == null)
                 return;
 
@@ -186,7 +186,7 @@ namespace Infected
             // Converts the configured clock hour into a fraction of the day. Example: spawn hour
             // 12 on an 18-hour day gives (12 - 6) / 18 = 0.33, so the antidote appears once a
             // third of the day has passed.
-            var thresholdNormalized = (Plugin.AntidoteSpawnHour.Value - OriginalHour) / time.numberOfHours;
+            var thresholdNormalized = (Plugin.AntidoteSpawnHour.Value - DayStartHour) / time.numberOfHours;
             if (time.normalizedTimeOfDay < thresholdNormalized)
                 return;
 
@@ -211,7 +211,7 @@ namespace Infected
         /// <summary>
         /// Clock hour treated as normalized time 0 in the threshold above.
         /// </summary>
-        private const float OriginalHour = 6f;
+        private const float DayStartHour = 6f;
 
         private static bool FindSpawnPoint(out Vector3 position)
         {
