@@ -57,8 +57,6 @@ namespace Infected
         internal static PlayerControllerB LocalPlayer =>
             GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
 
-        private static bool IsHost => Net.IsHost;
-
         // ----- infection -------------------------------------------------------------------------
 
         internal static void OnLocalBitten()
@@ -82,7 +80,7 @@ namespace Infected
 
         private static void OnBittenReceived(ulong senderClientId, FastBufferReader reader)
         {
-            if (!IsHost)
+            if (!Net.IsHost)
                 return;
             var player = FindPlayer(senderClientId);
             // A bite report from a dead or unknown player is ignored.
@@ -130,7 +128,7 @@ namespace Infected
 
         private static void OnAntidoteUseReceived(ulong senderClientId, FastBufferReader reader)
         {
-            if (!IsHost)
+            if (!Net.IsHost)
                 return;
             var payload = Net.ReadAll(reader);
             // A target id needs 8 bytes; shorter payloads are dropped.
@@ -203,7 +201,7 @@ namespace Infected
                 SetLocal(false, fromBite: false);
 
             // Only the host keeps the set; clients stop here.
-            if (!IsHost || StartOfRound.Instance == null)
+            if (!Net.IsHost || StartOfRound.Instance == null)
                 return;
 
             // Forget anyone who died or left. They are not "cured", they are gone.
@@ -227,7 +225,7 @@ namespace Infected
         internal static void HostOnShipLeft()
         {
             // At most one spread per trip: only OnShipLanded resets the flag.
-            if (!IsHost || spreadDoneThisTrip || !Plugin.SpreadOnTakeoff.Value)
+            if (!Net.IsHost || spreadDoneThisTrip || !Plugin.SpreadOnTakeoff.Value)
                 return;
             // Set before the checks, so a trip with nobody to infect still counts.
             spreadDoneThisTrip = true;
