@@ -199,7 +199,7 @@ namespace Infected
             // Parented with the spawned scrap when a RoundManager exists, otherwise placed at the
             // scene root.
             var parent = RoundManager.Instance != null ? RoundManager.Instance.spawnedScrapContainer : null;
-            var instance = UnityEngine.Object.Instantiate(ItemType.spawnPrefab, position,
+            var instance = Object.Instantiate(ItemType.spawnPrefab, position,
                 Quaternion.Euler(ItemType.restingRotation), parent);
             var item = instance.GetComponent<AntidoteItem>();
             // Set before Spawn so the values are in place when the object starts.
@@ -218,7 +218,7 @@ namespace Infected
             position = Vector3.zero;
             var candidates = new List<Vector3>();
             // Free scrap spawns come first; inside AI nodes are used only when none are free.
-            foreach (var spawn in UnityEngine.Object.FindObjectsOfType<RandomScrapSpawn>())
+            foreach (var spawn in Object.FindObjectsOfType<RandomScrapSpawn>())
                 if (!spawn.spawnUsed)
                     candidates.Add(spawn.transform.position);
             if (candidates.Count == 0 && RoundManager.Instance != null && RoundManager.Instance.insideAINodes != null)
@@ -228,7 +228,7 @@ namespace Infected
             if (candidates.Count == 0)
                 return false;
             // Raised 0.3 units above the chosen point.
-            position = candidates[UnityEngine.Random.Range(0, candidates.Count)] + Vector3.up * 0.3f;
+            position = candidates[Random.Range(0, candidates.Count)] + Vector3.up * 0.3f;
             return true;
         }
 
