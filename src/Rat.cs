@@ -80,7 +80,7 @@ namespace Infected
             agent.stoppingDistance = 0f;
             agent.autoBraking = false;
             // Without avoidance, rats in a pack can overlap instead of shoving each other aside.
-            agent.obstacleAvoidanceType = ObstacleAvoidanceType.NoObstacleAvoidance; // pack
+            agent.obstacleAvoidanceType = ObstacleAvoidanceType.NoObstacleAvoidance;
             agent.Warp(transform.position);
             agent.speed = WanderSpeed;
         }
